@@ -70,29 +70,6 @@ namespace DorbeRio.TacticoolConnector
         /// </summary>
         async void TimerTick(object sender, EventArgs e) { await RefreshDashboard(); }
 
-        async Task InitialSync()
-        {
-            await window.Dispatcher.InvokeAsync(PrepareInitialSyncView);
-            try
-            {
-                var snapshot = RegistryReader.Read();
-                // The baseline is set before the upload, so a failed upload does not cause this
-                // same snapshot to be reported as a new match later.
-                previousSnapshot = snapshot;
-                await SyncSnapshot(snapshot, true, false);
-            }
-            catch (Exception error)
-            {
-                Log(error.ToString());
-                window.Dispatcher.Invoke(() =>
-                {
-                    SetConnection("WAITING FOR TACTICOOL", "is-waiting");
-                    SetSyncStatus(error.Message, "REGISTRY");
-                });
-                window.Dispatcher.BeginInvoke(new Action(ResumeAfterInitialSyncFailure));
-            }
-        }
-
         async Task TimerCheckAsync()
         {
             if (!HasToken() || syncBusy) return;
@@ -154,49 +131,6 @@ namespace DorbeRio.TacticoolConnector
                 await SyncSnapshot(snapshot, true, false);
             }
             catch (Exception error) { SetSyncStatus(error.Message, "ERROR"); Log(error.ToString()); }
-        }
-
-        async Task SyncSnapshot(RegistrySnapshot snapshot, bool manual, bool competitionBaseline)
-        {
-            // The flag keeps two uploads from overlapping when the timer, pairing and manual sync
-            // paths fire together. A call made while busy is dropped, not queued.
-            if (syncBusy) return;
-            syncBusy = true;
-            try
-            {
-                SetConnection("SYNCING", "is-waiting");
-                SetSyncStatus(competitionBaseline ? "Establishing the new Community Battle baseline…" : manual ? "Synchronizing your verified Registry totals…" : "Completed match found. Updating DorbeRio…", "SYNCING");
-                var payload = await ApiPost(new Dictionary<string, object> { { "action", "sync" }, { "snapshot", snapshot.ToWire() }, { "client", ClientInfo() } }, PlainToken());
-                var dashboard = Dict(payload, "dashboard");
-                RenderDashboard(dashboard);
-                RenderLocalSnapshot(snapshot, null);
-                SetConnection("LIVE & CONNECTED", "is-online");
-                SetSyncStatus("", "LIVE");
-                await RefreshStreamStatus();
-            }
-            catch (UnauthorizedAccessException) { ClearPairing(); ShowPairing(); SetSyncStatus("This device needs to be paired again.", "DISCONNECTED"); }
-            catch (Exception error)
-            {
-                Log(error.ToString());
-                SetConnection("SYNC RETRY PENDING", "is-error");
-                SetSyncStatus(error.Message, "OFFLINE");
-            }
-            finally { syncBusy = false; }
-        }
-
-        async Task RefreshDashboard()
-        {
-            // Skipped while a sync runs, because a successful sync already renders the dashboard.
-            if (!HasToken() || syncBusy || dashboardRefreshBusy) return;
-            dashboardRefreshBusy = true;
-            try
-            {
-                var payload = await ApiPost(new Dictionary<string, object> { { "action", "dashboard" }, { "client", ClientInfo() } }, PlainToken());
-                await window.Dispatcher.InvokeAsync(() => RenderDashboard(Dict(payload, "dashboard")));
-                await RefreshStreamStatus();
-            }
-            catch (Exception error) { Log("Dashboard refresh: " + error.Message); }
-            finally { dashboardRefreshBusy = false; }
         }
     }
 }
