@@ -79,21 +79,21 @@ namespace DorbeRio.TacticoolConnector
             {
                 // The first pairing poll runs at once, so the first result does not wait the
                 // 30-second interval.
-                await PollPairing();
+                await PollPairingAsync();
                 readinessTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-                readinessTimer.Tick += async (s, e) => await PollPairing();
+                readinessTimer.Tick += async (s, e) => await PollPairingAsync();
                 readinessTimer.Start();
             }
 
             checkUrlTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-            checkUrlTimer.Tick += async (s, e) => await RefreshDashboard();
+            checkUrlTimer.Tick += TimerTick;
             checkUrlTimer.Start();
 
             updateTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(20) };
-            updateTimer.Tick += async (s, e) => await CheckForUpdates();
+            updateTimer.Tick += async (s, e) => await CheckForConnectorUpdate();
             updateTimer.Start();
 
-            await CheckForUpdates();
+            await CheckForConnectorUpdate();
         }
 
         private void ShowUpdatingStreamStatus()

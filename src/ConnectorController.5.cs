@@ -203,7 +203,7 @@ namespace DorbeRio.TacticoolConnector
                 if (pairId.Length == 0 || pairPollToken.Length == 0 || code.Length == 0) throw new InvalidOperationException("The pairing service returned an incomplete response.");
                 Find<TextBlock>("PairCodeText").Text = code;
                 string firebaseIdToken = await FirebasePasswordSignIn(email, password);
-                await ApiPostWithFirebaseToken(new Dictionary<string, object>
+                await ApiPost(new Dictionary<string, object>
                 {
                     { "action", "pair_authorize" },
                     { "pairId", pairId },

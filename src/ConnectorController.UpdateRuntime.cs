@@ -31,7 +31,7 @@ namespace DorbeRio.TacticoolConnector {
                 Log("Stream status: " + exception.Message);
                 // This uses a blocking Invoke from the async catch block, while the success path
                 // uses InvokeAsync.
-                window.Dispatcher.Invoke(ClearStreamStatus);
+                window.Dispatcher.Invoke(ShowUpdatingStreamStatus);
             }
         }
 

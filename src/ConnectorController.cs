@@ -388,6 +388,7 @@ namespace DorbeRio.TacticoolConnector
         private async Task SyncSnapshot(RegistrySnapshot snapshot, bool manual, bool competitionBaseline = false)
         {
             Dictionary<string, object> payload = AuthClient.BuildSnapshotPayload(snapshot, configuration, manual);
+            payload["client"] = ClientInfo();
             if (competitionBaseline)
             {
                 payload["competitionBaseline"] = true;
@@ -465,18 +466,28 @@ namespace DorbeRio.TacticoolConnector
             }
             if (!Bool(response, "ok"))
             {
-                Log("Profile upload rejected: " + Serializer.Json(response));
+                Log("Profile upload rejected: " + json.Serialize(response));
                 RenderStatus("Warning", "Registry evidence rejected",
                     "Server validation failed; local dashboard remains active.");
                 // The rejection message is rendered first, then the exception goes up so the
                 // caller logs it and shows its own warning.
                 throw new InvalidOperationException("Profile upload rejected.");
             }
+            // The accepted totals become the reference that the baseline rules compare against.
+            configuration.LastSyncUnixMs = snapshot.CapturedAt * 1000L;
+            configuration.LastSuccessTotal = snapshot.Successes.Total;
+            configuration.LastXpTotal = snapshot.Exp.Total;
+            configuration.LastKills = snapshot.Kills;
             if (competitionBaseline)
             {
                 // The stored week key only advances after the server has accepted the baseline.
                 configuration.LastCompetitionBaselineWeekKey = competitionBaselineWeekKey;
+                configuration.LastSnapshotReady = true;
+                configuration.LastCompetitionId = Text(Dict(response, "competitionBaseline"), "competitionId");
             }
+            RenderLocalSnapshot(snapshot, null);
+            SetConnection("LIVE & CONNECTED", "is-online");
+            SetSyncStatus("", "LIVE");
             RenderDashboard(response);
         }
 
