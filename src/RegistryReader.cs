@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
@@ -30,15 +31,9 @@ namespace DorbeRio.TacticoolConnector
                 {
                     try
                     {
-                        // Values that are not binary or are shorter than two bytes are skipped.
-                        byte[] raw = key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as byte[];
-                        if (raw == null || raw.Length < 2) continue;
-                        // Trailing NUL bytes are stripped because the JSON parser rejects them.
-                        string text = Encoding.UTF8.GetString(raw).TrimEnd('\0');
-                        Dictionary<string, object> account = Json.DeserializeObject(text) as Dictionary<string, object>;
+                        Dictionary<string, object> account = ReadAccount(key, name);
                         if (account == null) continue;
-                        DateTimeOffset time;
-                        if (!DateTimeOffset.TryParse(Text(account, "_lastLoginDate"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out time)) time = DateTimeOffset.MinValue;
+                        DateTimeOffset time = LoginTime(account);
                         if (active == null || time > bestTime) { active = account; bestTime = time; }
                     }
                     catch { }
@@ -46,6 +41,78 @@ namespace DorbeRio.TacticoolConnector
                 if (active == null) throw new InvalidOperationException("No readable Tacticool Account Registry entry was found.");
                 return Parse(active);
             }
+        }
+
+        /// <summary>
+        /// Reads the Registry off the UI thread for the polling passes. A missing key or no
+        /// readable Account value gives a snapshot whose four section timestamps are 0; a stored
+        /// account named profileName (ignoring case) wins over the latest login.
+        /// </summary>
+        public static Task<RegistrySnapshot> ReadSnapshotAsync(string profileName, long avatarTimestamp)
+        {
+            return Task.Run(() =>
+            {
+                List<Dictionary<string, object>> accounts = new List<Dictionary<string, object>>();
+                string delayCode = "";
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryPath, false))
+                {
+                    foreach (string name in key == null ? new string[0] : key.GetValueNames())
+                    {
+                        if (name.StartsWith("DelayCode", StringComparison.OrdinalIgnoreCase)) delayCode = ValueText(key.GetValue(name));
+                        if (!name.StartsWith("Account", StringComparison.OrdinalIgnoreCase)) continue;
+                        try
+                        {
+                            Dictionary<string, object> account = ReadAccount(key, name);
+                            if (account != null) accounts.Add(account);
+                        }
+                        catch { }
+                    }
+                }
+                if (accounts.Count == 0) return new RegistrySnapshot { DelayCode = delayCode, AvatarTimestamp = avatarTimestamp };
+                Dictionary<string, object> active = accounts.FirstOrDefault(account => string.Equals(Text(account, "_name"), profileName, StringComparison.OrdinalIgnoreCase))
+                    ?? accounts.OrderByDescending(LoginTime).First();
+                RegistrySnapshot snapshot = Parse(active);
+                long captured = snapshot.CapturedAt * 1000L;
+                DateTimeOffset login = LoginTime(active);
+                snapshot.Profile = new RegistrySection { Timestamp = login == DateTimeOffset.MinValue ? captured : login.ToUnixTimeMilliseconds() };
+                snapshot.Successes = new RegistrySection { Timestamp = captured, Total = snapshot.Wins };
+                snapshot.Exp = new RegistrySection { Timestamp = captured, Total = snapshot.Experience };
+                snapshot.Global = new RegistrySection { Timestamp = captured, Total = snapshot.Matches };
+                snapshot.DelayCode = delayCode;
+                snapshot.AvatarTimestamp = avatarTimestamp;
+                return snapshot;
+            });
+        }
+
+        /// <summary>
+        /// The advertised poll delay in whole seconds; 0 for empty, negative or unparsable text.
+        /// </summary>
+        public static int ParsePollDelayCode(string code)
+        {
+            int seconds;
+            return int.TryParse(code, NumberStyles.Integer, CultureInfo.InvariantCulture, out seconds) && seconds > 0 ? seconds : 0;
+        }
+
+        private static Dictionary<string, object> ReadAccount(RegistryKey key, string name)
+        {
+            // Values that are not binary or are shorter than two bytes are skipped.
+            byte[] raw = key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as byte[];
+            if (raw == null || raw.Length < 2) return null;
+            return Json.DeserializeObject(ValueText(raw)) as Dictionary<string, object>;
+        }
+
+        private static string ValueText(object value)
+        {
+            byte[] raw = value as byte[];
+            // Trailing NUL bytes are stripped because the JSON parser rejects them.
+            return raw != null ? Encoding.UTF8.GetString(raw).TrimEnd('\0').Trim() : Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
+        }
+
+        private static DateTimeOffset LoginTime(Dictionary<string, object> account)
+        {
+            DateTimeOffset time;
+            if (!DateTimeOffset.TryParse(Text(account, "_lastLoginDate"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out time)) time = DateTimeOffset.MinValue;
+            return time;
         }
 
         /// <summary>

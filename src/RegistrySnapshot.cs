@@ -15,6 +15,9 @@ namespace DorbeRio.TacticoolConnector
         public Dictionary<string, long> Weapons;
         public string Hash;
         public long CapturedAt;
+        public RegistrySection Profile = new RegistrySection(), Successes = new RegistrySection(), Exp = new RegistrySection(), Global = new RegistrySection();
+        public string DelayCode = "";
+        public long AvatarTimestamp;
 
         /// <summary>
         /// Builds the nested request shape: identity, lifetime totals, weapon kills, capture time
