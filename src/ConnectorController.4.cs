@@ -14,6 +14,12 @@ namespace DorbeRio.TacticoolConnector
     internal sealed partial class ConnectorController
     {
         private const string CurrentVersion = "1.3.9";
+        private const string ApiUrl = "https://dorberio.example/api/connector.php";
+        /// <summary>
+        /// DorbeRio's own sign-in endpoint; it answers in the shape FirebasePasswordSignIn parses.
+        /// </summary>
+        private const string FirebaseSignInUrl = "https://dorberio.example/auth/sign-in";
+        private const string BridgeUrl = "https://dorberio.example";
 
         private void VideoWebView_WebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs args)
         {
