@@ -204,7 +204,7 @@ namespace DorbeRio.TacticoolConnector
         /// The JSON arrays may come back as object[] or ArrayList. Anything else becomes an empty
         /// list.
         /// </summary>
-        private static IList<object> ToList(object value)
+        internal static IList<object> ToList(object value)
         {
             object[] items = value as object[];
             if (items != null) return items;
