@@ -292,6 +292,10 @@ namespace DorbeRio.TacticoolConnector
             SetSyncStatus(detail, state);
         }
 
+        /// <summary>
+        /// Shows a live-status reply in the stream pill; LivePoll and the bridge's
+        /// /auth/stream/status both come here.
+        /// </summary>
         private void RenderStreamStatus(Dictionary<string, object> status)
         {
             if (status.ContainsKey(AuthBridge.TransportErrorKey))
@@ -300,10 +304,12 @@ namespace DorbeRio.TacticoolConnector
                 return;
             }
             bool live = Bool(status, "live");
-            Find<TextBlock>("StreamStatusText").Text = live ? "STREAM LIVE" : "STREAM OFFLINE";
-            Find<TextBlock>("StreamStatusText").Foreground = Brush(live ? "#FF60E4D2" : "#FFFF7185");
-            Find<Border>("StreamStatusPill").Background = Brush(live ? "#FF14261F" : "#FF21151A");
-            Find<Border>("StreamStatusPill").BorderBrush = Brush(live ? "#5560E4D2" : "#55FF405A");
+            Border pill = Find<Border>("StreamStatusPill");
+            TextBlock text = Find<TextBlock>("StreamStatusText");
+            text.Text = live ? "STREAM LIVE" : "STREAM OFFLINE";
+            text.Foreground = Brush(live ? "#FF60E4D2" : "#FFFF7185");
+            pill.Background = Brush(live ? "#FF14261F" : "#FF21151A");
+            pill.BorderBrush = Brush(live ? "#5560E4D2" : "#55FF405A");
         }
 
         /// <summary>

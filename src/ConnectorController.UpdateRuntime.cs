@@ -18,15 +18,7 @@ namespace DorbeRio.TacticoolConnector {
                 // handled the same way as a missing "live" flag.
                 var raw = json.DeserializeObject(response) as Dictionary<string, object>
                           ?? new Dictionary<string, object>();
-                var live = Bool(raw, "live");
-                await window.Dispatcher.InvokeAsync(() => {
-                    var pill = Find<System.Windows.Controls.Border>("StreamStatusPill");
-                    var text = Find<System.Windows.Controls.TextBlock>("StreamStatusText");
-                    text.Text = live ? "STREAM LIVE" : "STREAM OFFLINE";
-                    text.Foreground = Brush(live ? "#FF60E4D2" : "#FFFF7185");
-                    pill.Background = Brush(live ? "#FF14261F" : "#FF21151A");
-                    pill.BorderBrush = Brush(live ? "#5560E4D2" : "#55FF405A");
-                });
+                await window.Dispatcher.InvokeAsync(() => RenderStreamStatus(raw));
             } catch (Exception exception) {
                 Log("Stream status: " + exception.Message);
                 // This uses a blocking Invoke from the async catch block, while the success path
