@@ -97,6 +97,7 @@ namespace DorbeRio.TacticoolConnector
             // Program.Main calls this before Application.Run, so the awaits below are given the
             // dispatcher to come back to.
             SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(application.Dispatcher));
+            string executablePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
             window = (Window)XamlReader.Parse(WindowMarkup());
             window.Closing += (s, e) =>
             {
@@ -120,8 +121,9 @@ namespace DorbeRio.TacticoolConnector
             Find<Button>("OverviewNavButton").Click += (s, e) => ShowView("Dashboard");
             Find<Button>("GiveawayNavButton").Click += (s, e) => ShowView("Giveaway");
             Find<Button>("PlayersNavButton").Click += (s, e) => ShowView("Players");
-            Find<Button>("VideosNavButton").Click += async (s, e) => { ShowView("Videos"); await ActivateVideoViewAsync(); };
-            Find<Button>("OverviewVideoButton").Click += async (s, e) => { ShowView("Videos"); await ActivateVideoViewAsync(); };
+            RoutedEventHandler showVideos = async (s, e) => { ShowView("Videos"); await ActivateVideoViewAsync(); };
+            Find<Button>("VideosNavButton").Click += showVideos;
+            Find<Button>("OverviewVideoButton").Click += showVideos;
             Find<Button>("OpenVideosFallbackButton").Click += (s, e) => OpenUrl("https://dorberio.com/videos.html");
             Find<Button>("GiveawayOpenButton").Click += (s, e) => OpenUrl(currentGiveawayUrl);
             Find<TextBox>("PlayerSearchBox").TextChanged += (s, e) => RenderPlayerDirectory();
@@ -134,7 +136,7 @@ namespace DorbeRio.TacticoolConnector
             {
                 using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKeyPath))
                 {
-                    if (autostart.IsChecked == true) run.SetValue("DorbeRio", "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\" --background");
+                    if (autostart.IsChecked == true) run.SetValue("DorbeRio", "\"" + executablePath + "\" --background");
                     else run.DeleteValue("DorbeRio", false);
                 }
             };
@@ -156,7 +158,7 @@ namespace DorbeRio.TacticoolConnector
 
             trayIcon = new WinForms.NotifyIcon
             {
-                Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location),
+                Icon = System.Drawing.Icon.ExtractAssociatedIcon(executablePath),
                 Text = "DorbeRio App",
                 ContextMenuStrip = new WinForms.ContextMenuStrip(),
                 Visible = true
