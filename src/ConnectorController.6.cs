@@ -106,7 +106,10 @@ namespace DorbeRio.TacticoolConnector
                 // previousSnapshot moves to the new snapshot.
                 var previous = previousSnapshot;
                 previousSnapshot = snapshot; pendingHash = ""; pendingStableReads = 0;
-                await SyncSnapshot(snapshot, false, false);
+                try { await SyncSnapshot(snapshot, false, false); }
+                // Until the server accepts this snapshot the old one stays the reference, so a
+                // failed or cached-only upload is verified and sent again on later ticks.
+                finally { if (configuration.LastSyncUnixMs != snapshot.CapturedAt * 1000L) previousSnapshot = previous; }
                 // Only a rise in the match count raises a notification. A stable write that
                 // changes other totals syncs silently.
                 long gained = snapshot.Matches - previous.Matches;
