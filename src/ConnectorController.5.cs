@@ -252,7 +252,8 @@ namespace DorbeRio.TacticoolConnector
                     string raw = await http.Content.ReadAsStringAsync();
                     // A body that is not a JSON object yields null and is handled as an error
                     // below.
-                    Dictionary<string, object> response = json.DeserializeObject(raw) as Dictionary<string, object>;
+                    Dictionary<string, object> response = null;
+                    try { response = json.DeserializeObject(raw) as Dictionary<string, object>; } catch (ArgumentException) { }
                     if (!http.IsSuccessStatusCode || response == null)
                     {
                         // With no parsed body, an empty dictionary is used so the message lookup
