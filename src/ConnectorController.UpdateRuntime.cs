@@ -59,7 +59,7 @@ namespace DorbeRio.TacticoolConnector {
                 // hash was lowercased above, and a size between 100,000 bytes and 20 MiB
                 // (20,971,520 bytes).
                 if (!System.Text.RegularExpressions.Regex.IsMatch(hash, "^[a-f0-9]{64}$") || size < 100000 || size > 20971520L) throw new InvalidOperationException("The update package metadata is invalid.");
-                var release = new UpdateRelease { Version = remote.ToString(3), SetupUri = uri, Sha256 = hash, Size = size };
+                var release = new UpdateRelease { Version = new Version(remote.Major, remote.Minor, Math.Max(0, remote.Build)).ToString(), SetupUri = uri, Sha256 = hash, Size = size };
                 var path = await DownloadUpdate(release);
                 // The pending release is stored only after the download succeeds and is verified,
                 // so a failed download never leaves a half-set update.
