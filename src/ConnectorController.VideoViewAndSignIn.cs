@@ -90,7 +90,7 @@ namespace DorbeRio.TacticoolConnector
                         Find<Grid>("VideoErrorPanel").Visibility = Visibility.Collapsed;
                     };
                 }
-                videoWebView.CoreWebView2.Navigate("https://dorberio.com/videos.html?app=1&v=1.3.9");
+                videoWebView.CoreWebView2.Navigate("https://dorberio.com/videos.html?app=1&v=" + CurrentVersion);
                 videoViewReady = true;
             }
             catch (Exception ex3)

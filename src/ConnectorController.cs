@@ -536,7 +536,7 @@ namespace DorbeRio.TacticoolConnector
             {
                 // The folder name carries a version suffix, so a different font set is extracted
                 // to a fresh folder instead of reusing old files.
-                string directory = Path.Combine(dataDirectory, "Fonts-1.3.9");
+                string directory = Path.Combine(dataDirectory, "Fonts-" + CurrentVersion);
                 Directory.CreateDirectory(directory);
                 ExtractEmbeddedResource("DorbeRio.Fonts.Inter.ttf", Path.Combine(directory, "Inter.ttf"));
                 ExtractEmbeddedResource("DorbeRio.Fonts.BarlowCondensed-Regular.ttf",
