@@ -26,8 +26,6 @@ namespace DorbeRio.TacticoolConnector
             videoViewLoading = true;
             Find<Grid>("VideoLoadingPanel").Visibility = Visibility.Visible;
             Find<Grid>("VideoErrorPanel").Visibility = Visibility.Collapsed;
-            EventHandler<CoreWebView2WebResourceRequestedEventArgs> resourceHandler = null;
-            EventHandler<CoreWebView2NavigationCompletedEventArgs> navigationHandler = null;
             try
             {
                 if (videoWebView == null) videoWebView = Find<WebView2>("VideoWebView");
@@ -49,7 +47,7 @@ namespace DorbeRio.TacticoolConnector
                     // The resource handler fires only for requests matching this URL prefix; every
                     // other request goes to the network untouched.
                     videoWebView.CoreWebView2.AddWebResourceRequestedFilter("https://dorberio.com/daily-video-mission.php*", CoreWebView2WebResourceContext.All);
-                    videoWebView.CoreWebView2.WebResourceRequested += resourceHandler = delegate(object s, CoreWebView2WebResourceRequestedEventArgs a)
+                    videoWebView.CoreWebView2.WebResourceRequested += delegate(object s, CoreWebView2WebResourceRequestedEventArgs a)
                     {
                         try
                         {
@@ -68,11 +66,11 @@ namespace DorbeRio.TacticoolConnector
                             CoreWebView2WebResourceResponse response = videoWebView.CoreWebView2.Environment.CreateWebResourceResponse(body, status, statusText, "Content-Type: application/json; charset=utf-8\nDorbeRio-Video-Proxy: 1");
                             a.Response = response;
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
                             // If anything throws, a.Response stays unset and WebView2 carries out
                             // the original request itself.
-                            Log("Video watch proxy: " + ex2);
+                            Log("Video watch proxy: " + ex);
                         }
                     };
                     // Marking the request handled with no target window suppresses every popup and
@@ -83,7 +81,7 @@ namespace DorbeRio.TacticoolConnector
                         // Any navigation whose URI IsUrl rejects is cancelled before it starts.
                         if (!IsUrl(a.Uri)) a.Cancel = true;
                     };
-                    videoWebView.CoreWebView2.NavigationCompleted += navigationHandler = delegate(object s, CoreWebView2NavigationCompletedEventArgs a) {
+                    videoWebView.CoreWebView2.NavigationCompleted += delegate(object s, CoreWebView2NavigationCompletedEventArgs a) {
                         // Both panels are hidden on every completion. IsSuccess is not checked, so
                         // a failed page load also clears the loading panel.
                         Find<Grid>("VideoLoadingPanel").Visibility = Visibility.Collapsed;
@@ -93,12 +91,12 @@ namespace DorbeRio.TacticoolConnector
                 videoWebView.CoreWebView2.Navigate("https://dorberio.com/videos.html?app=1&v=" + CurrentVersion);
                 videoViewReady = true;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                Log("Video module: " + ex3);
+                Log("Video module: " + ex);
                 Find<Grid>("VideoLoadingPanel").Visibility = Visibility.Collapsed;
                 Find<Grid>("VideoErrorPanel").Visibility = Visibility.Visible;
-                Find<TextBlock>("VideoErrorText").Text = "The video player could not be started. " + ex3.Message;
+                Find<TextBlock>("VideoErrorText").Text = "The video player could not be started. " + ex.Message;
             }
             finally
             {
