@@ -41,7 +41,7 @@ namespace DorbeRio.TacticoolConnector
         /// from the start.
         /// </summary>
         private FontFamily bodyFont = SystemFonts.MessageFontFamily, displayFont = SystemFonts.MessageFontFamily;
-        private DispatcherTimer pairTimer, registryTimer, readinessTimer, checkUrlTimer, updateTimer, streamTimer;
+        private DispatcherTimer pairTimer, registryTimer, readinessTimer, dashboardTimer, updateTimer, streamTimer;
         private WebView2 videoWebView;
         private Image giveawayImage;
         private FrameworkElement giveawayImageFallback;
@@ -239,7 +239,7 @@ namespace DorbeRio.TacticoolConnector
 
         private void StopPollingTimers()
         {
-            foreach (DispatcherTimer timer in new[] { registryTimer, readinessTimer, checkUrlTimer, updateTimer })
+            foreach (DispatcherTimer timer in new[] { registryTimer, readinessTimer, dashboardTimer, updateTimer })
             {
                 if (timer != null) timer.Stop();
             }
@@ -302,7 +302,7 @@ namespace DorbeRio.TacticoolConnector
         {
             if (status.ContainsKey(AuthBridge.TransportErrorKey))
             {
-                ShowUpdatingStreamStatus();
+                ShowStreamStatusUnavailable();
                 return;
             }
             bool live = Bool(status, "live");

@@ -23,7 +23,7 @@ namespace DorbeRio.TacticoolConnector {
                 Log("Stream status: " + exception.Message);
                 // This uses a blocking Invoke from the async catch block, while the success path
                 // uses InvokeAsync.
-                window.Dispatcher.Invoke(ShowUpdatingStreamStatus);
+                window.Dispatcher.Invoke(ShowStreamStatusUnavailable);
             }
         }
 

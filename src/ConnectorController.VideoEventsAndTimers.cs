@@ -91,9 +91,9 @@ namespace DorbeRio.TacticoolConnector
                 readinessTimer.Start();
             }
 
-            checkUrlTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-            checkUrlTimer.Tick += TimerTick;
-            checkUrlTimer.Start();
+            dashboardTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+            dashboardTimer.Tick += TimerTick;
+            dashboardTimer.Start();
 
             updateTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(20) };
             updateTimer.Tick += async (s, e) => await CheckForConnectorUpdate();
@@ -102,7 +102,7 @@ namespace DorbeRio.TacticoolConnector
             await CheckForConnectorUpdate();
         }
 
-        private void ShowUpdatingStreamStatus()
+        private void ShowStreamStatusUnavailable()
         {
             Find<TextBlock>("StreamStatusText").Text = "STREAM STATUS UNAVAILABLE";
             Find<TextBlock>("StreamStatusText").Foreground = Brush("#FF829099");
