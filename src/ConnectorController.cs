@@ -548,8 +548,8 @@ namespace DorbeRio.TacticoolConnector
                 // The trailing separator is needed so the base URI points at the folder itself.
                 // Without it, "./#Inter" would resolve against the parent folder.
                 Uri baseUri = new Uri(directory + Path.DirectorySeparatorChar, UriKind.Absolute);
-                bodyFont = new System.Windows.Media.FontFamily(baseUri, "./#Inter");
-                displayFont = new System.Windows.Media.FontFamily(baseUri, "./#Barlow Condensed");
+                bodyFont = new FontFamily(baseUri, "./#Inter");
+                displayFont = new FontFamily(baseUri, "./#Barlow Condensed");
             }
             catch (Exception exception)
             {
@@ -631,10 +631,10 @@ namespace DorbeRio.TacticoolConnector
                 control.FontFamily = bodyFont;
             }
 
-            int count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
+            int count = VisualTreeHelper.GetChildrenCount(root);
             for (int index = 0; index < count; index++)
             {
-                ApplyHomepageFonts(System.Windows.Media.VisualTreeHelper.GetChild(root, index));
+                ApplyHomepageFonts(VisualTreeHelper.GetChild(root, index));
             }
         }
 
@@ -651,7 +651,7 @@ namespace DorbeRio.TacticoolConnector
         {
             if (!window.Dispatcher.CheckAccess())
             {
-                window.Dispatcher.Invoke(new Action(() => RenderDashboard(dashboard)));
+                window.Dispatcher.Invoke(() => RenderDashboard(dashboard));
                 return;
             }
 
@@ -920,14 +920,14 @@ namespace DorbeRio.TacticoolConnector
             // image visibility changes.
             giveawayImageFallback = panel.Children.OfType<FrameworkElement>().FirstOrDefault(child =>
                 Grid.GetRow(child) == 1);
-            giveawayImage = new System.Windows.Controls.Image
+            giveawayImage = new Image
             {
                 Stretch = Stretch.Uniform,
                 Margin = new Thickness(8, 20, 8, 20),
                 Visibility = Visibility.Collapsed
             };
             Grid.SetRow(giveawayImage, 1);
-            System.Windows.Controls.Panel.SetZIndex(giveawayImage, 2);
+            Panel.SetZIndex(giveawayImage, 2);
             panel.Children.Add(giveawayImage);
         }
 
