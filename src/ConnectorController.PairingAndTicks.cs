@@ -1,16 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Runtime;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using Microsoft.Web.WebView2.Core;
 
 namespace DorbeRio.TacticoolConnector
 {

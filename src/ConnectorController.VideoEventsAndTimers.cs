@@ -1,13 +1,8 @@
 using System;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace DorbeRio.TacticoolConnector
 {

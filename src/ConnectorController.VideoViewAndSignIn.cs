@@ -5,13 +5,9 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
-using System.Web.Script.Serialization;
 using System.Collections.Generic;
-using Microsoft.Win32;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Web.WebView2.Core;
-using System.Security.Cryptography;
 
 namespace DorbeRio.TacticoolConnector
 {

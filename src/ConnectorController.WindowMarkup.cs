@@ -1,18 +1,3 @@
-using System;
-using System.Net;
-using System.Drawing;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using WinForms = System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-
 namespace DorbeRio.TacticoolConnector
 {
     internal sealed partial class ConnectorController
