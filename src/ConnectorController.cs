@@ -171,7 +171,7 @@ namespace DorbeRio.TacticoolConnector
         {
             // The delay is captured before any update, so a newly advertised interval only takes
             // effect on the next pass.
-            long delayMs = configuration.SyncPollMs;
+            int delayMs = configuration.SyncPollMs;
             try
             {
                 RegistrySnapshot snapshot = await RegistryReader.ReadSnapshotAsync(configuration.ProfileName,
@@ -314,9 +314,7 @@ namespace DorbeRio.TacticoolConnector
                 }
 
                 SaveConfiguration();
-                // A long interval is cast to int here, so values above int.MaxValue milliseconds
-                // cannot be represented.
-                await Task.Delay((int)delayMs);
+                await Task.Delay(delayMs);
             }
             catch (Exception exception)
             {
