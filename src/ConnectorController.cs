@@ -102,9 +102,6 @@ namespace DorbeRio.TacticoolConnector
                         // Core.txt is read again after the upload, because the baseline request
                         // can change the competition id and week key. A failed read is ignored and
                         // leaves the values from before the sync in place.
-                        coreDocumentsPath = Path.Combine(
-                            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "DorbeRio",
-                            "Core.txt");
                         string coreJson = File.ReadAllText(coreDocumentsPath);
                         coreCompetitionId = CoreTextReader.Value(coreJson, "competitionId");
                         competitionBaselineWeekKey = CoreTextReader.Value(coreJson, "weekKey");
@@ -244,9 +241,6 @@ namespace DorbeRio.TacticoolConnector
                     const int recoveryAttemptMs = 2000;
                     try
                     {
-                        coreDocumentsPath = Path.Combine(
-                            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "DorbeRio",
-                            "Core.txt");
                         string coreJson = File.ReadAllText(coreDocumentsPath);
                         coreCompetitionId = CoreTextReader.Value(coreJson, "competitionId");
                         competitionBaselineWeekKey = CoreTextReader.Value(coreJson, "weekKey");
